@@ -415,8 +415,8 @@ public class SimulatorCamera : CameraBase, ISimulationAware
         lock (_sourceLock)
         {
             // Stored only if the source is unchanged since the snapshot and the strategy keeps
-            // images; under LoadCurrentOnly each frame decodes again.
-            if (_folderSourceVersion == sourceVersion && _folderCacheStrategy != SimulatorFolderCacheStrategy.LoadCurrentOnly)
+            // images; under OnDemand each frame decodes again.
+            if (_folderSourceVersion == sourceVersion && _folderCacheStrategy != SimulatorFolderCacheStrategy.OnDemand)
                 _folderImageCache[path] = cached;
         }
 
@@ -458,11 +458,11 @@ public class SimulatorCamera : CameraBase, ISimulationAware
             return;
 
         // PreloadAll loads every file; otherwise the first window of images, capped at the file
-        // count. LoadCurrentOnly preloads nothing.
+        // count. OnDemand preloads nothing.
         var count = FolderCacheStrategy == SimulatorFolderCacheStrategy.PreloadAll
             ? folderImagePaths.Length
             : Math.Min(FolderCacheWindowSize, folderImagePaths.Length);
-        if (FolderCacheStrategy == SimulatorFolderCacheStrategy.LoadCurrentOnly || count <= 0)
+        if (FolderCacheStrategy == SimulatorFolderCacheStrategy.OnDemand || count <= 0)
             return;
 
         QueueFolderPreload(Enumerable.Range(0, count).ToArray(), sourceVersion, ct);
@@ -539,7 +539,7 @@ public class SimulatorCamera : CameraBase, ISimulationAware
                         {
                             // Same version and strategy check as the capture path, so a load
                             // finishing after a source switch is thrown away.
-                            if (_folderSourceVersion == sourceVersion && _folderCacheStrategy != SimulatorFolderCacheStrategy.LoadCurrentOnly)
+                            if (_folderSourceVersion == sourceVersion && _folderCacheStrategy != SimulatorFolderCacheStrategy.OnDemand)
                                 _folderImageCache[path] = cached;
                             // Removed here as each path finishes so a later request can queue it
                             // again; finally clears whatever remains after an error or

@@ -1,8 +1,8 @@
 using System.Threading;
 using System.Threading.Tasks;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Vision.Abstractions;
-using BRAVANIA.Vision.Models;
+using SDM.Core.Abstractions;
+using SDM.Vision.Abstractions;
+using SDM.Vision.Models;
 
 namespace Plugin.Vision.Camera.Drivers;
 

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Microsoft.Extensions.DependencyInjection;
-using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Vision.Abstractions;
+using SDM.Core.Abstractions;
+using SDM.Vision.Abstractions;
 
 namespace Plugin.Vision.Camera.Drivers;
 
