@@ -35,6 +35,7 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
     private readonly ILocalizationService? _localizationService;
     private readonly IFileDialogService? _fileDialogService;
     private CameraItemViewModel? _selectedCamera;
+    private ICamera? _liveCamera;
     private CameraCalibrationItemViewModel? _selectedCalibration;
     private CameraImageSourceOptionViewModel? _selectedImageSourceOption;
     private CameraFolderCacheStrategyOptionViewModel? _selectedFolderCacheStrategyOption;
@@ -483,12 +484,17 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
 
     private void RefreshCameraList()
     {
+        var selectedCamera = SelectedCamera?.Camera;
         Cameras.Clear();
         foreach (var camera in _cameraManager.GetCameras())
         {
             var item = new CameraItemViewModel(camera);
             Cameras.Add(item);
         }
+
+        // The new item of the selected camera replaces the old one, which is no longer in the list.
+        var kept = Cameras.FirstOrDefault(c => ReferenceEquals(c.Camera, selectedCamera));
+        if (kept != null) SelectedCamera = kept;
 
         // Picks the first camera only when nothing is selected, so a refresh does not change an
         // existing choice.
@@ -625,8 +631,21 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
     {
         if (SelectedCamera == null) return;
         // Subscribes before starting continuous capture so the first frames are not missed.
-        SelectedCamera.Camera.ImageCaptured += OnImageCaptured;
-        await SelectedCamera.Camera.StartContinuousAsync();
+        var camera = SelectedCamera.Camera;
+        camera.ImageCaptured += OnImageCaptured;
+        try
+        {
+            await camera.StartContinuousAsync();
+        }
+        catch
+        {
+            // A failed start detaches the handler again, so a retry does not subscribe twice.
+            camera.ImageCaptured -= OnImageCaptured;
+            throw;
+        }
+
+        // The camera is kept so that stop reaches it even after another camera is selected.
+        _liveCamera = camera;
         IsLiveCapturing = true;
         StatusText = GetText("Camera.StatusLiveCapturing", "连续采集中...");
         RaiseCommandsCanExecuteChanged();
@@ -640,11 +659,11 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
 
     private async Task StopLiveInternal()
     {
-        // Does nothing unless live capture was started. The handler is detached from
-        // SelectedCamera, which is assumed to still be the camera live capture was started on.
-        if (!_isLiveCapturing || SelectedCamera == null) return;
-        SelectedCamera.Camera.ImageCaptured -= OnImageCaptured;
-        await SelectedCamera.Camera.StopContinuousAsync();
+        // Does nothing unless live capture was started. The handler is detached from the camera
+        // live capture was started on, which need no longer be SelectedCamera.
+        if (!_isLiveCapturing || _liveCamera == null) return;
+        _liveCamera.ImageCaptured -= OnImageCaptured;
+        await _liveCamera.StopContinuousAsync();
         IsLiveCapturing = false;
         StatusText = GetText("Camera.StatusLiveStopped", "已停止连续采集");
     }
@@ -1275,9 +1294,9 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
     {
         // Only detaches the frame handler so this view model stops receiving frames. The camera's
         // continuous capture state is not changed here.
-        if (_isLiveCapturing && SelectedCamera != null)
+        if (_isLiveCapturing && _liveCamera != null)
         {
-            SelectedCamera.Camera.ImageCaptured -= OnImageCaptured;
+            _liveCamera.ImageCaptured -= OnImageCaptured;
             _isLiveCapturing = false;
         }
     }

@@ -113,6 +113,8 @@ public sealed class CameraParameterItemViewModel : ObservableObject
             : Math.Round(clamped, DecimalPlaces, MidpointRounding.AwayFromZero);
         if (Step <= 0 || !HasRange) return precise;
         var steps = Math.Round((precise - Minimum) / Step, MidpointRounding.AwayFromZero);
+        // A step that lands past Maximum falls back by one, so snapping never leaves the range.
+        if (Minimum + steps * Step > Maximum + Step / 1000.0) steps--;
         var snapped = Minimum + steps * Step;
         // A second rounding removes floating-point noise from Minimum + steps*Step, such as
         // 0.30000000000000004.

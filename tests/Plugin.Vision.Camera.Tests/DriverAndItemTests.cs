@@ -45,6 +45,11 @@ public class DriverAndItemTests
         Assert.Equal(1, unbounded.Value);
         unbounded.Value = 1.002;
         Assert.Equal(new[] { 1.5, 10, 1.002 }, written);
+
+        // A range that is no whole number of steps snaps down to the last step inside it.
+        var coarse = new CameraParameterItemViewModel("Gain", "", 0, 0, 1, 0.4, 1, written.Add);
+        coarse.DisplayValue = "1";
+        Assert.Equal((0.8, 0.8), (coarse.Value, written[^1]));
     }
 
     [Fact]
