@@ -38,15 +38,10 @@ public static class UnavailableVendorCameraFactory
     {
         foreach (var stub in Stubs)
         {
-            // Copied into locals so the factory lambda captures this stub's values rather than the
-            // loop variable.
-            var cameraType = stub.CameraType;
-            var integrationTodo = stub.IntegrationTodo;
-            var sdkFiles = stub.SdkFiles;
             // Registered as singletons under the same interface, so consumers resolving
             // IEnumerable<ICameraFactory> see all three alongside any real factories.
             services.AddSingleton<ICameraFactory>(ctx =>
-                new Instance(ctx.GetRequiredService<ILogService>(), cameraType, integrationTodo, sdkFiles));
+                new Instance(ctx.GetRequiredService<ILogService>(), stub.CameraType, stub.IntegrationTodo, stub.SdkFiles));
         }
     }
 

@@ -47,8 +47,7 @@ public class DefaultCameraManager
         {
             try
             {
-                var enumerated = factory.EnumerateCameras();
-                foreach (var info in enumerated)
+                foreach (var info in factory.EnumerateCameras())
                 {
                     list.Add(new CameraInfo
                     {

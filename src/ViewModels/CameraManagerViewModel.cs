@@ -488,8 +488,7 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
         Cameras.Clear();
         foreach (var camera in _cameraManager.GetCameras())
         {
-            var item = new CameraItemViewModel(camera);
-            Cameras.Add(item);
+            Cameras.Add(new CameraItemViewModel(camera));
         }
 
         // The new item of the selected camera replaces the old one, which is no longer in the list.
@@ -1198,8 +1197,7 @@ public class CameraManagerViewModel : ObservableObject, IDisposable
         {
             // A new ROI can change the frame rate the camera can reach, so the rate is read back
             // from the camera rather than kept as it was.
-            var applied = camera.GetParams();
-            FrameRate = applied.FrameRate;
+            FrameRate = camera.GetParams().FrameRate;
         }
     }
 
