@@ -630,7 +630,7 @@ public class SimulatorCamera : CameraBase, ISimulationAware
         // 1280 = 120.
         var movingX = (int)((frameNumber * 7) % Math.Max(1, width));
         // Half-width of the bar, at least 4 px; 1280 / 80 gives 16, so the bar is 33 px wide.
-        var centralColumnWidth = Math.Max(4, width / 80);
+        var movingBarHalfWidth = Math.Max(4, width / 80);
 
         for (var y = 0; y < height; y++)
         {
@@ -639,7 +639,7 @@ public class SimulatorCamera : CameraBase, ISimulationAware
             {
                 var pattern = ((x + y + offset) % 128);
                 var value = 72 + pattern;
-                if (Math.Abs(x - movingX) <= centralColumnWidth)
+                if (Math.Abs(x - movingX) <= movingBarHalfWidth)
                     value = 220;
 
                 data[rowOffset + x] = (byte)value;
